@@ -186,7 +186,7 @@ namespace DorbeTia
         {
             if (Hash(file) != m.Sha256.ToLowerInvariant())
                 throw new SetupError(Lang.L("الملف الذي تم تحميله تالف. أعد المحاولة.",
-                                            "The downloaded file is damaged. Try again."), null);
+                                            "The downloaded file is damaged. Try again."));
         }
 
         // The four steps: close the program, copy the files, set up the database, finish up.
@@ -197,7 +197,7 @@ namespace DorbeTia
             // A database service that's already there without a registered install was set up another way.
             if (!upgrade && !Retrying && !Opt.NoService && ServiceExists())
                 throw new SetupError(Lang.L("يوجد إصدار سابق مثبّت بطريقة مختلفة. احذفه من إعدادات ويندوز ثم أعد التثبيت.",
-                                            "An earlier version was installed another way. Remove it from Windows settings, then run setup again."), null);
+                                            "An earlier version was installed another way. Remove it from Windows settings, then run setup again."));
 
             Go(0, "إغلاق البرنامج", "Closing the program");
             Stop();
@@ -263,7 +263,7 @@ namespace DorbeTia
                 if (running.Count == 0) return;
                 if (i == 120) throw new SetupError(
                     Lang.L("تعذر إيقاف قاعدة البيانات. أعد تشغيل الجهاز ثم أعد المحاولة.",
-                           "The database could not be stopped. Restart the device and try again."), null);
+                           "The database could not be stopped. Restart the device and try again."));
                 Thread.Sleep(500);
             }
         }
@@ -283,7 +283,7 @@ namespace DorbeTia
                     var target = Path.GetFullPath(Path.Combine(root, e.FullName.Replace('/', '\\')));
                     if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                         throw new SetupError(Lang.L("الملف الذي تم تحميله تالف. أعد المحاولة.",
-                                                    "The downloaded file is damaged. Try again."), null);
+                                                    "The downloaded file is damaged. Try again."));
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     e.ExtractToFile(target, true);
                     Files(++n, entries.Count);
@@ -357,7 +357,7 @@ namespace DorbeTia
                     return p;
                 }
                 catch (SocketException) { }
-            throw new SetupError(Lang.L("لا يوجد منفذ متاح لقاعدة البيانات.", "No port is free for the database."), null);
+            throw new SetupError(Lang.L("لا يوجد منفذ متاح لقاعدة البيانات.", "No port is free for the database."));
         }
 
         void SetupDatabase(string mysql, int port)
