@@ -232,7 +232,7 @@ internal class SetupForm : Form
     private static readonly Color Brand = Color.FromArgb(0, 120, 212);
     private static readonly Color Green = Color.FromArgb(16, 124, 16);
     private static readonly Color Muted = Color.FromArgb(96, 94, 92);
-    private static readonly string[] Slogans =
+    internal static readonly string[] Slogans =
     {
         "فواتير ضريبية معتمدة مع رمز QR جاهزة من أول يوم",
         "نقاط بيع متعددة تعمل معاً على قاعدة بيانات واحدة",
