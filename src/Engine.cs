@@ -271,7 +271,7 @@ namespace DorbeTia
         // Unpacks the package into the install folder. A simple computer only gets the Program folder.
         void Extract(string package, bool server)
         {
-            var root = Path.GetFullPath(Opt.Root).TrimEnd('\\') + "\\";
+            var root = Path.GetFullPath(Opt.Root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             using (var zip = ZipFile.OpenRead(package))
             {
                 var entries = zip.Entries
@@ -439,9 +439,8 @@ namespace DorbeTia
             var mine = Opt.Root + " Backups";
             if (Directory.Exists(mine) && Directory.EnumerateFileSystemEntries(mine).Any())
                 return backups = mine;          // already here from before this option existed
-            var system = Path.GetPathRoot(Environment.SystemDirectory);
             foreach (var d in DriveInfo.GetDrives()
-                .Where(d => { try { return d.DriveType == DriveType.Fixed && d.IsReady && !d.Name.Equals(system, StringComparison.OrdinalIgnoreCase) && d.AvailableFreeSpace > 2L << 30; } catch { return false; } })
+                .Where(d => { try { return d.DriveType == DriveType.Fixed && d.IsReady && !d.Name.Equals(Path.GetPathRoot(Environment.SystemDirectory), StringComparison.OrdinalIgnoreCase) && d.AvailableFreeSpace > 2L << 30; } catch { return false; } })
                 .OrderBy(d => d.Name.StartsWith("D", StringComparison.OrdinalIgnoreCase) ? 0 : 1)
                 .ThenBy(d => d.Name))
             {
