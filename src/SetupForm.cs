@@ -188,6 +188,7 @@ internal class SetupForm : Form
             // FAILED and sets exit code 1 instead.
             if (opt.Unattended)
             {
+                if (opt.AutoStart && !opt.NoService) engine.Open();
                 Console.WriteLine("OK");
                 Close();
             }
