@@ -37,6 +37,7 @@ public class JobTests
     {
         var run = new SetupRun();
         Assert.Equal(0, run.Setup("--unattended", "--start", "--local", run.Package("1.0"), "--root", run.Root));
+        for (int i = 0; i < 50 && !run.Calls.Contains("explorer.exe"); i++) Thread.Sleep(100); // setup.exe does not wait for it
         Assert.Contains("explorer.exe " + Path.Combine(run.Root, "Program", "MILANO.exe"), run.Calls);
     }
 
@@ -153,11 +154,11 @@ public class JobTests
 
     // Answers the uninstall question the way a person does, with a key press in the window that asks
     // in English, which install.json records; Yes is answered by a second box that says it is done.
-    static void Answer(Process setup, string key)
+    // The key is pressed again until answered() holds, since a slow window can miss it; then Return closes that box.
+    static void Answer(Process setup, string key, Func<bool> answered)
     {
-        Xdotool("search --sync --name \"Remove MILANO\" windowfocus --sync key " + key);
-        for (int i = 0; i < 30 && !setup.WaitForExit(1000); i++)
-            if (key == "y") Xdotool("search --name \"Remove MILANO\" windowfocus key Return");
+        for (int i = 0; i < 60 && !setup.WaitForExit(500); i++)
+            Xdotool("search --name \"Remove MILANO\" windowfocus key " + (answered() ? "Return" : key));
         if (!setup.HasExited) setup.Kill();
     }
 
@@ -174,11 +175,11 @@ public class JobTests
         Assert.Equal(0, run.Setup("--unattended", "--lang", "en", "--local", run.Package("1.0"), "--root", run.Root));
         var uninstaller = Path.Combine(run.Root, "Uninstall.exe");
 
-        Answer(run.Start(SetupRun.Exe, "--uninstall"), "n");
+        Answer(run.Start(SetupRun.Exe, "--uninstall"), "n", () => false);
         Assert.True(Has(run.Root, "Program", "MILANO.exe"));
         Assert.NotNull(run.Registered);
 
-        Answer(run.Start(uninstaller), "y");
+        Answer(run.Start(uninstaller), "y", () => !File.Exists(Path.Combine(run.Root, "install.json")));
         foreach (var gone in new[] { "Program", "mysql-8.0", "my.ini", "install.json" })
             Assert.False(File.Exists(Path.Combine(run.Root, gone)) || Directory.Exists(Path.Combine(run.Root, gone)), gone);
         foreach (var kept in new[] { "Data", run.Root + " Backups", "Options.ini", "Users.ini" })
@@ -186,7 +187,7 @@ public class JobTests
         Assert.False(File.Exists(Path.Combine(run.State, "services", "MILANO_DB")));
         Assert.False(File.Exists(Path.Combine(run.State, "firewall", "MILANO_DB")));
         Assert.Null(run.Registered);
-        for (int i = 0; i < 50 && File.Exists(uninstaller); i++) Thread.Sleep(100);
+        for (int i = 0; i < 100 && File.Exists(uninstaller); i++) Thread.Sleep(100);
         Assert.False(File.Exists(uninstaller));
     }
 }
