@@ -372,12 +372,12 @@ namespace DorbeTia
                           + "\" --datadir=\"" + data
                           + "\" --lc-messages-dir=\"" + Path.Combine(mysql, "share") + "\"", true);
 
-            string F(string s) { return s.Replace('\\', '/'); }
+            string ForwardSlashes(string s) { return s.Replace('\\', '/'); }
             File.WriteAllLines(my, new[] {
                 "[mysqld]",
-                "basedir=" + F(mysql),
-                "datadir=" + F(data),
-                "lc-messages-dir=" + F(mysql) + "/share",
+                "basedir=" + ForwardSlashes(mysql),
+                "datadir=" + ForwardSlashes(data),
+                "lc-messages-dir=" + ForwardSlashes(mysql) + "/share",
                 "port=" + port,
                 "bind-address=0.0.0.0",
                 "max_allowed_packet=64M",
