@@ -514,7 +514,7 @@ namespace DorbeTia
                 key.SetValue("Publisher", "مسارات");
                 key.SetValue("InstallLocation", Opt.Root);
                 key.SetValue("UninstallString", "\"" + uninstaller + "\" --uninstall");
-                key.SetValue("DisplayIcon", Path.Combine(Opt.Root, "Program", "MILANO.exe"));
+                key.SetValue("DisplayIcon", Exe);
                 key.SetValue("NoModify", 1);
                 key.SetValue("NoRepair", 1);
             }
