@@ -1,18 +1,12 @@
 using System;
-using System.Windows.Forms;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Linq;
-using System.Security.Principal;
 using System.Globalization;
-using System.Windows;
 using Microsoft.Win32;
-using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Web.WebView2.Core;
 
 namespace DorbeTia {
 // language select: setup.exe --lang ar | --lang en   overrides the OS language
