@@ -201,7 +201,7 @@ internal class SetupForm : Form
 
     /// <summary>
     /// Shared error screen for both the manifest check and the install: it stops the slogans,
-    /// leaves only the Close button, and appends the location returned by Report.Log to the
+    /// leaves only the Close button, and appends the support code returned by Report.Log to the
     /// message.
     /// </summary>
     private void Fail(string message, Exception ex)

@@ -179,7 +179,7 @@ internal static class UpdateRights {
 internal class Options {
     public string Root = @"C:\MILANO"; public bool RootGiven;
     public string Url = Config.BaseUrl;      // downloads area
-    public string Local;                                       // installer archive to use instead of downloading
+    public string Local;                                       // folder with latest.json and the package, read instead of downloading
     public bool NoService; public bool Unattended; public bool AutoStart; public bool Station; public bool Uninstall;
     public static Options Parse(string[] args) {
         Options o = new Options();
